@@ -299,7 +299,7 @@ internal static partial class Program
 
             var json = Encoding.UTF8.GetString(plain);
             var current = JsonSerializer.Deserialize<TokenStore>(json);
-            if (current is not null)
+            if (current is not null && current.Records.Count > 0)
             {
                 Log($"LoadEncrypted concluido (formato TokenStore). Escopo usado: {scopeUsed}. Registros: {current.Records.Count}.");
                 return current;
