@@ -54,16 +54,7 @@ namespace System.Security.Cryptography
 
             if (!File.Exists(keyPath))
             {
-                var tempPath = $"{keyPath}.{Guid.NewGuid():N}.tmp";
-                File.WriteAllBytes(tempPath, RandomNumberGenerator.GetBytes(32));
-                try
-                {
-                    File.Move(tempPath, keyPath, false);
-                }
-                catch (IOException)
-                {
-                    File.Delete(tempPath);
-                }
+                File.WriteAllBytes(keyPath, RandomNumberGenerator.GetBytes(32));
             }
 
             return File.ReadAllBytes(keyPath);
